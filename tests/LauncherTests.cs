@@ -18,7 +18,8 @@ public sealed class LauncherTests : IDisposable
 
     /// <summary>
     /// Runs the launcher with mono in the temporary folder and kills it after a minute, since a
-    /// dialog would wait for a click.
+    /// dialog would wait for a click. A home is set as HOME with MONO_IOMAP=all, as a portable
+    /// launcher is started without a test root.
     /// </summary>
     private (int Code, string Output, string Error) Run(string launcher, string home, params string[] args)
     {
