@@ -36,10 +36,14 @@ public sealed class LauncherTests : IDisposable
         }
     }
 
-    private string CopyPortableLauncher()
+    /// <summary>
+    /// Copies the given build files into an app folder of the temporary folder and returns the
+    /// launcher there.
+    /// </summary>
+    private string CopyLauncher(params string[] files)
     {
         string folder = Directory.CreateDirectory(Path.Combine(temp, "app")).FullName;
-        File.Copy(PortableLauncher, Path.Combine(folder, "StartupBootstrap.exe"));
+        foreach (string file in files) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
         return Path.Combine(folder, "StartupBootstrap.exe");
     }
 
@@ -55,10 +59,9 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void DirectStartRefusesAChangedRuntimeFile()
     {
-        string folder = Directory.CreateDirectory(Path.Combine(temp, "app")).FullName;
-        foreach (string file in Directory.GetFiles(Path.GetDirectoryName(PlainLauncher))) File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-        File.AppendAllText(Path.Combine(folder, "MangoRuntime.exe.config"), " ");
-        var run = Run(Path.Combine(folder, "StartupBootstrap.exe"), null, "--selftest-ui");
+        string launcher = CopyLauncher(Directory.GetFiles(Path.GetDirectoryName(PlainLauncher)));
+        File.AppendAllText(Path.Combine(Path.GetDirectoryName(launcher), "MangoRuntime.exe.config"), " ");
+        var run = Run(launcher, null, "--selftest-ui");
         Assert.Equal(2, run.Code);
         Assert.DoesNotContain("cwd=", run.Output);
         Assert.Contains("软件目录中的运行时文件不完整或已被修改", run.Error);
@@ -83,7 +86,7 @@ public sealed class LauncherTests : IDisposable
     [Fact]
     public void PortableLauncherExtractsItsPayloadAndRestoresAChangedFile()
     {
-        string launcher = CopyPortableLauncher();
+        string launcher = CopyLauncher(PortableLauncher);
         string root = Path.Combine(temp, "cache");
         var run = Run(launcher, null, "--selftest-ui", "--startup-cache-root=" + root);
         Assert.Equal(0, run.Code);
@@ -100,7 +103,7 @@ public sealed class LauncherTests : IDisposable
     public void PortableLauncherFallsBackToTheUserProfileWhenTheDefaultCacheIsMissing()
     {
         string home = Directory.CreateDirectory(Path.Combine(temp, "home")).FullName;
-        var run = Run(CopyPortableLauncher(), home, "x");
+        var run = Run(CopyLauncher(PortableLauncher), home, "x");
         Assert.Equal(0, run.Code);
         Assert.Contains("cwd=" + Path.Combine(home, "MangoLauncher", "runtime", "1.0.0-"), run.Output);
     }
