@@ -88,11 +88,12 @@ internal static class StartupBootstrap
     }
 
     /// <summary>
-    /// Fixed primary cache root, used whenever no self-test root is given.
+    /// Per-user primary cache root, used whenever no self-test root is given; a machine-wide folder
+    /// could be made or changed by another user between the check and the start.
     /// </summary>
     private static string DefaultCacheHome()
     {
-        return Path.Combine("D:\\", "Silver");
+        return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Silver");
     }
 
     /// <summary>
@@ -394,8 +395,8 @@ internal static class StartupBootstrap
                 }
             }
             // Reached with an error when the fallback also failed or was skipped.
-            if (accessException != null) throw new IOException("无法执行运行时文件：" + runtimeHome + "。D:\\Silver 或备用用户缓存均被 Windows 拒绝访问，请检查目录权限后重试。", accessException);
-            if (exitCode == SandboxCrashExitCode) throw new IOException("Electron 子进程被 Windows 沙箱终止（退出码 0x80000003）。已尝试 D:\\Silver 和当前用户目录缓存，请检查目录权限后重试。");
+            if (accessException != null) throw new IOException("无法执行运行时文件：" + runtimeHome + "。" + cacheRoot + " 或备用用户缓存均被 Windows 拒绝访问，请检查目录权限后重试。", accessException);
+            if (exitCode == SandboxCrashExitCode) throw new IOException("Electron 子进程被 Windows 沙箱终止（退出码 0x80000003）。已尝试 " + cacheRoot + " 和当前用户目录缓存，请检查目录权限后重试。");
             // A nonzero exit other than the sandbox code is reported but still returned unchanged.
             if (exitCode != 0 && !selftest) MessageBox.Show("程序启动或运行异常结束（退出码 0x" + ((uint)exitCode).ToString("X8") + ").\n日志：" + log, "启动失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return exitCode;

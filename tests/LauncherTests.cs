@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using Xunit;
@@ -18,15 +19,14 @@ public sealed class LauncherTests : IDisposable
 
     /// <summary>
     /// Runs the launcher with mono in the temporary folder and kills it after a minute, since a
-    /// dialog would wait for a click. A home is set as HOME with MONO_IOMAP=all, as a portable
-    /// launcher is started without a test root.
+    /// dialog would wait for a click; environment, when given, is added to the launcher's.
     /// </summary>
-    private (int Code, string Output, string Error) Run(string launcher, string home, params string[] args)
+    private (int Code, string Output, string Error) Run(string launcher, Dictionary<string, string> environment, params string[] args)
     {
         var info = new ProcessStartInfo("mono") { WorkingDirectory = temp, RedirectStandardOutput = true, RedirectStandardError = true };
         info.ArgumentList.Add(launcher);
         foreach (string arg in args) info.ArgumentList.Add(arg);
-        if (home != null) { info.Environment["HOME"] = home; info.Environment["MONO_IOMAP"] = "all"; }
+        if (environment != null) foreach (var variable in environment) info.Environment[variable.Key] = variable.Value;
         using (var process = Process.Start(info))
         {
             var output = process.StandardOutput.ReadToEndAsync();
@@ -100,12 +100,17 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
-    public void PortableLauncherFallsBackToTheUserProfileWhenTheDefaultCacheIsMissing()
+    public void PortableLauncherExtractsIntoTheUserCacheAndFallsBackToTheUserProfile()
     {
         string home = Directory.CreateDirectory(Path.Combine(temp, "home")).FullName;
-        var run = Run(CopyLauncher(PortableLauncher), home, "x");
+        string launcher = CopyLauncher(PortableLauncher);
+        var run = Run(launcher, new Dictionary<string, string> { ["HOME"] = home }, "x");
         Assert.Equal(0, run.Code);
-        Assert.Contains("cwd=" + Path.Combine(home, "MangoLauncher", "runtime", "1.0.0-"), run.Output);
+        Assert.Contains("cwd=" + Path.Combine(home, ".local", "share", "Silver", "runtime", "1.0.0-"), run.Output);
+        // With MONO_IOMAP=all a local data folder on D:\ is missing, as on a PC without that drive.
+        var fallback = Run(launcher, new Dictionary<string, string> { ["HOME"] = home, ["XDG_DATA_HOME"] = "D:\\", ["MONO_IOMAP"] = "all" }, "x");
+        Assert.Equal(0, fallback.Code);
+        Assert.Contains("cwd=" + Path.Combine(home, "MangoLauncher", "runtime", "1.0.0-"), fallback.Output);
     }
 
     [Fact]
