@@ -55,7 +55,7 @@ internal static class StartupBootstrap
     /// plain string equality.
     /// </summary>
     private static string Hash(Stream stream) { using (var sha = SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant(); }
-    private static string HashFile(string file) { using (var file2 = File.OpenRead(file)) return Hash(file2); }
+    private static string HashFile(string file) { using (var stream = File.OpenRead(file)) return Hash(stream); }
 
     /// <summary>
     /// Creates a directory and refuses it when it or its existing parent is a reparse point, so the
