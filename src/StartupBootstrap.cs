@@ -314,12 +314,12 @@ internal static class StartupBootstrap
             // the field count.
             string[] lines = manifestText.TrimEnd().Split('\n');
             // Only major.minor.0 versions pass, since the version becomes part of a folder name.
-            string version = lines[0].Trim(); if (!System.Text.RegularExpressions.Regex.IsMatch(version, "^\\d+\\.\\d+\\.0$")) throw new IOException("Invalid runtime version");
+            string version = lines[0].Trim(); if (!Regex.IsMatch(version, "^\\d+\\.\\d+\\.0$")) throw new IOException("Invalid runtime version");
             var files = new List<Entry>();
             for (int i = 1; i < lines.Length; i++)
             {
                 string[] fields = lines[i].TrimEnd('\r').Split('\t');
-                if (fields.Length != 3 || !System.Text.RegularExpressions.Regex.IsMatch(fields[0], "^[a-f0-9]{64}$")) throw new IOException("Invalid runtime manifest");
+                if (fields.Length != 3 || !Regex.IsMatch(fields[0], "^[a-f0-9]{64}$")) throw new IOException("Invalid runtime manifest");
                 // long.Parse throws on a non-numeric size, which also ends in the catch below.
                 files.Add(new Entry { Hash = fields[0], Size = long.Parse(fields[1]), Path = fields[2] });
             }
