@@ -253,7 +253,7 @@ internal static class StartupBootstrap
     {
         var argumentList = new List<string>();
         foreach (string arg in args) argumentList.Add(Quote(arg));
-        var info = new ProcessStartInfo(runtime, string.Join(" ", argumentList.ToArray()));
+        var info = new ProcessStartInfo(runtime, string.Join(" ", argumentList));
         info.UseShellExecute = false; info.WorkingDirectory = Path.GetDirectoryName(runtime);
         // Only a payload-built launcher tells the runtime where the launcher exe lives, since the
         // runtime then runs from a cache elsewhere.
@@ -335,7 +335,7 @@ internal static class StartupBootstrap
                     // In direct mode a sandbox crash is not retried in a cache but reported as an
                     // error.
                     if (directExit == SandboxCrashExitCode) throw new IOException("Electron 子进程被 Windows 沙箱终止（退出码 0x80000003）。请将整个软件目录复制到普通用户可写的新目录后重试。");
-                    if (directExit != 0 && !selftest) MessageBox.Show("程序启动或运行异常结束（退出码 0x" + ((uint)directExit).ToString("X8") + ").\n日志：" + log, "启动失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    if (directExit != 0 && !selftest) MessageBox.Show("程序启动或运行异常结束（退出码 0x" + directExit.ToString("X8") + ").\n日志：" + log, "启动失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return directExit;
                 }
                 catch (Exception directException)
@@ -398,7 +398,7 @@ internal static class StartupBootstrap
             if (accessException != null) throw new IOException("无法执行运行时文件：" + runtimeHome + "。" + cacheRoot + " 或备用用户缓存均被 Windows 拒绝访问，请检查目录权限后重试。", accessException);
             if (exitCode == SandboxCrashExitCode) throw new IOException("Electron 子进程被 Windows 沙箱终止（退出码 0x80000003）。已尝试 " + cacheRoot + " 和当前用户目录缓存，请检查目录权限后重试。");
             // A nonzero exit other than the sandbox code is reported but still returned unchanged.
-            if (exitCode != 0 && !selftest) MessageBox.Show("程序启动或运行异常结束（退出码 0x" + ((uint)exitCode).ToString("X8") + ").\n日志：" + log, "启动失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (exitCode != 0 && !selftest) MessageBox.Show("程序启动或运行异常结束（退出码 0x" + exitCode.ToString("X8") + ").\n日志：" + log, "启动失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
             return exitCode;
         }
         catch (Exception exception)
