@@ -355,7 +355,7 @@ internal static class StartupBootstrap
             try
             {
                 // A failure in either Prepare or StartRuntime counts as one failed attempt.
-                runtimeHome = Prepare(cacheRoot, source, assembly, files, version, identity, selftest, watch, ref progress, out bool warm);
+                runtimeHome = Prepare(cacheRoot, source, assembly, files, version, identity, selftest, watch, ref progress, out _);
                 exitCode = StartRuntime(Path.Combine(runtimeHome, "MangoRuntime.exe"), args, assembly, embedded);
             }
             catch (Exception cacheException)
@@ -378,7 +378,7 @@ internal static class StartupBootstrap
                         Trace((accessException != null ? "runtime access denied" : "runtime sandbox crash code=0x80000003") + "; retrying user cache=" + fallback);
                         try
                         {
-                            runtimeHome = Prepare(fallback, source, assembly, files, version, identity, selftest, watch, ref progress, out bool fallbackWarm);
+                            runtimeHome = Prepare(fallback, source, assembly, files, version, identity, selftest, watch, ref progress, out _);
                             exitCode = StartRuntime(Path.Combine(runtimeHome, "MangoRuntime.exe"), args, assembly, embedded);
                             // Clearing the error marks the retry as completed even if the runtime
                             // exited nonzero; exitCode carries that result.
